@@ -2243,7 +2243,7 @@ namespace BTC4149CommandLineUtility
                 {
                     PtdInstrumentInfo instInfo = thisInstInterface.getInstrumentInfo();
 
-                    string filenameWithoutExtension = Path.GetFileNameWithoutExtension(filename);
+                    string filenameWithoutExtension = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename));
                     string extension = Path.GetExtension(filename);
 
                     StringBuilder filenameWithSerialNumber = new StringBuilder();

@@ -1,0 +1,22 @@
+namespace BTC4149DotNetInterface
+{
+    public enum BTC4149Setting
+    {
+        INVALID_SETTING = 0,
+        SETTING_DATA_REAR_PANEL_SOURCE = 1,
+        SETTING_BT_FRIENDLY_NAME = 2,
+        SETTING_BT_ADDRESS = 3,
+        SETTING_BT_ROLE = 4,
+        SETTING_REAR_PANEL_SAMPLE_RATE = 5,
+        SETTING_BT_COMMAND_TIMEOUT = 6,
+        SETTING_AVRCP_VOLUME = 7,
+        SETTING_RAW_AVRCP_VOLUME = 8,
+        SETTING_HFP_VOLUME = 9,
+        SETTING_HFP_MIC_GAIN = 10,
+        SETTING_MITM_STATE = 11,
+        SETTING_BT_PAIR_PIN = 12,
+        SETTING_HFP_SCO_ROLE = 13,
+        SETTING_BT_COD = 14,
+        SETTING_BT_MODULE_FW_VERSION = 15
+    }
+}

@@ -1,0 +1,28 @@
+namespace BTC4149DotNetInterface
+{
+    public enum MessageNumberEnum
+    {
+        MSG_INVALID = 0,
+        MSG_IDENTIFY = 1,
+        MSG_QUERY_SETTING = 2,
+        MSG_SET_SETTING = 3,
+        MSG_RESTORE_FACTORY_DEFAULTS = 4,
+        MSG_SAVE_POWER_ON_DEFAULTS = 5,
+        MSG_SET_PROFILE_CODEC = 6,
+        MSG_GET_PROFILE_CODEC_LIST = 7,
+        MSG_SCAN_FOR_DEVICES = 8,
+        MSG_GET_DETECTED_DEVICES = 9,
+        MSG_CONNECT = 10,
+        MSG_GET_OPEN_CONNECTIONS = 11,
+        MSG_CLOSE_ALL_CONNECTIONS = 12,
+        MSG_GET_PAIRED_DEVICES = 13,
+        MSG_CLEAR_PAIRED_DEVICES = 14,
+        MSG_GET_LINK_KEY = 15,
+        MSG_GET_RSSI_LEVEL = 16,
+        MSG_SET_A2DP_AUDIO_STATE = 17,
+        MSG_SET_HFP_AUDIO_STATE = 18,
+        MSG_RESET_BT_RADIO = 19,
+        MSG_SET_BT_TERMINAL_MODE = 20,
+        MSG_GET_SCREEN = 21
+    }
+}

@@ -1,0 +1,9 @@
+namespace BTC4149DotNetInterface
+{
+    public enum RearPanelDataSourceEnum
+    {
+        SETTING_INVALID = 0,
+        USB = 1,
+        SPDIF = 2
+    }
+}
