@@ -38,9 +38,8 @@ namespace CommandLine
         /// </summary>
         public bool ParseArguments(string[] args, object options)
         {
-            CommandLineOptionsBase optionsBase = options as CommandLineOptionsBase;
-            List<string> queryList = optionsBase != null ? optionsBase.ShortNameQueryList : new List<string>();
-            List<string> errors = optionsBase != null ? optionsBase.ParsingErrors : new List<string>();
+            List<string> queryList = ((CommandLineOptionsBase)options).ShortNameQueryList;
+            List<string> errors = ((CommandLineOptionsBase)options).ParsingErrors;
             queryList.Clear();
             errors.Clear();
 

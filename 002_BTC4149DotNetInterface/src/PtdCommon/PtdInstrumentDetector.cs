@@ -9,7 +9,7 @@ namespace PtdCommonDotNet
     public class PtdInstrumentDetector
     {
         // Setting that names the ports to scan, separated by commas. Where it is unset, every serial port is scanned.
-        public const string SERIAL_PORT_LIST_SETTING = "PTD_SERIAL_PORTS";
+        private const string SERIAL_PORT_LIST_SETTING = "PTD_SERIAL_PORTS";
 
         private const int READ_TIMEOUT_MS = 1000;
 

@@ -29,8 +29,7 @@ namespace CommandLine.Text
                 }
             }
 
-            CommandLineOptionsBase optionsBase = options as CommandLineOptionsBase;
-            if (onError != null && optionsBase != null && optionsBase.ParsingErrors.Count > 0)
+            if (onError != null && ((CommandLineOptionsBase)options).ParsingErrors.Count > 0)
             {
                 onError(help);
             }
