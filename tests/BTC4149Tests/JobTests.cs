@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace BTC4149Tests
@@ -348,7 +349,7 @@ namespace BTC4149Tests
             using (Bench bench = new Bench())
             {
                 ProcessStartInfo start = new ProcessStartInfo("script") { RedirectStandardInput = true, RedirectStandardOutput = true };
-                foreach (string arg in new[] { "-q", "-e", "-c", "'" + Bench.Btc4149Path + "' -t", "/dev/null" })
+                foreach (string arg in new[] { "-q", "-e", "-c", "exec '" + Bench.Btc4149Path + "' -t", "/dev/null" })
                 {
                     start.ArgumentList.Add(arg);
                 }
@@ -357,6 +358,7 @@ namespace BTC4149Tests
                 {
                     StringBuilder screen = Bench.CollectOutput(terminal);
                     Bench.WaitUntil(() => Bench.Text(screen).Contains("Press Control-C to exit terminal mode."));
+                    Thread.Sleep(500); // the prompt comes just before btc4149 starts reading keys
                     terminal.StandardInput.Write("AT\r");
                     terminal.StandardInput.Flush();
                     Bench.WaitUntil(() => Bench.Text(screen).Contains("AT\nOK\n"));
