@@ -249,8 +249,9 @@ namespace Btc4149Simulator
                     return (chunkOf(_detectedDevices.Select(device => device[0] + ";" + device[2]), payload[0]));
 
                 case MessageNumberEnum.MSG_CONNECT:
-                    requestText = messageNumber + " " + Convert.ToHexString(payload, 0, 6).ToLower() + " " + (BluetoothProfile)payload[6];
-                    return (new byte[] { (byte)connect(Convert.ToHexString(payload, 0, 6).ToLower(), (BluetoothProfile)payload[6]) });
+                    string callAddress = Convert.ToHexString(payload, 0, 6).ToLower();
+                    requestText = messageNumber + " " + callAddress + " " + (BluetoothProfile)payload[6];
+                    return (new byte[] { (byte)connect(callAddress, (BluetoothProfile)payload[6]) });
 
                 case MessageNumberEnum.MSG_GET_OPEN_CONNECTIONS:
                     return (chunkOf(_openConnections.Select(connection => string.Join(";", connection)), payload[0]));
