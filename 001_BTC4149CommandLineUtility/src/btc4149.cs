@@ -54,6 +54,10 @@ namespace BTC4149CommandLineUtility
                    new AssemblyName(eventArgs.Name).Name + ".dll";
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
+                    if (stream == null)
+                    {
+                        return null;
+                    }
                     Byte[] assemblyData = new Byte[stream.Length];
                     stream.Read(assemblyData, 0, assemblyData.Length);
                     return Assembly.Load(assemblyData);
@@ -199,8 +203,10 @@ namespace BTC4149CommandLineUtility
                     {
                         ProcessCommandLineOptions(options);
                     }
-                    catch (Exception )
+                    catch (Exception ex)
                     {
+                        Console.WriteLine("ERROR: " + ex.Message);
+                        Environment.ExitCode = -1;
                         foreach (IBTC4149DotNetInterface thisInstInterface in _Btc4149InstrumentList)
                         {
                             SerialPort instSerialPort = thisInstInterface.GetInstrumentSerialPort();
@@ -2078,6 +2084,7 @@ namespace BTC4149CommandLineUtility
                     Console.WriteLine("ERROR: unable to sync with bluetooth parser.  No commands sent.");
                     Console.WriteLine("Disconnecting from Bluetooth terminal.");
                     thisInst.SetBluetoothTerminalMode(BluetoothTerminalModeEnum.OFF);
+                    inputFile.Close();
                     return;
                 }
 
@@ -2110,6 +2117,7 @@ namespace BTC4149CommandLineUtility
 
                     commandFromFileLine = inputFile.ReadLine();
                 } // endof (commandFromFileLine != null)
+                inputFile.Close();
 
                 Console.WriteLine("Disconnecting from Bluetooth terminal.");
                 thisInst.SetBluetoothTerminalMode(BluetoothTerminalModeEnum.OFF);
@@ -2358,11 +2366,11 @@ namespace BTC4149CommandLineUtility
             // add comments for the file before listing the parameters
             string line = loadFile.ReadLine();
 
-            while (!string.IsNullOrEmpty(line))
+            while (line != null)
             {
-                if (line.StartsWith("//"))
+                if (line.StartsWith("//") || line.Length == 0)
                 {
-                    // its a comment.. so ignore it...
+                    // its a comment or an empty line.. so ignore it...
                     line = loadFile.ReadLine();
                     continue;
                 }
@@ -2372,6 +2380,7 @@ namespace BTC4149CommandLineUtility
                 commandLineParserOptions.AddRange(lineOfOptions);
                 line = loadFile.ReadLine();
             }
+            loadFile.Close();
 
             string[] optionsInFile = commandLineParserOptions.ToArray();
 

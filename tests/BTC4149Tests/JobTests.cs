@@ -190,6 +190,10 @@ namespace BTC4149Tests
                 int pixelOffset = BitConverter.ToInt32(loud, 10);
                 Func<byte[], int> pixelsOn = bitmap => bitmap.Skip(pixelOffset).Sum(b => BitOperations.PopCount(b));
                 Assert.True(pixelsOn(loud) > pixelsOn(quiet));
+
+                (string output, int exitCode) = bench.Run("-sc", "missing/screen.bmp");
+                Assert.Equal(255, exitCode);
+                Assert.Contains("ERROR: ", output);
             }
         }
 
