@@ -19,7 +19,7 @@ namespace BTC4149Tests
         // bin/<configuration>/net10.0, the same for every project
         private static readonly string BuildOutput = Path.GetRelativePath(Path.Combine(RepositoryRoot, "tests", "BTC4149Tests"), AppContext.BaseDirectory);
 
-        public static readonly string Btc4149Path = Path.Combine(RepositoryRoot, "001_BTC4149CommandLineUtility", BuildOutput, "btc4149");
+        public static readonly string Btc4149Path = Path.Combine(RepositoryRoot, "BTC4149CommandLineUtility", BuildOutput, "btc4149");
 
         private static readonly string SimulatorPath = Path.Combine(RepositoryRoot, "stubs", "Btc4149Simulator", BuildOutput, "Btc4149Simulator");
 
