@@ -140,11 +140,11 @@ namespace BTC4149CommandLineUtility
                     if (dev.ModelTypeEnum == InstrumentType.BTC_4149)
                     {
                         // create instance of BTC4149Control
-                        BTC4149Control thisInstrumentControl1418 = new BTC4149Control(dev.InstrumentSerialPort, dev.InstrumentConnectionNumber);
-                        _Btc4149InstrumentList.Add(thisInstrumentControl1418);
+                        BTC4149Control thisInstrumentControl4149 = new BTC4149Control(dev.InstrumentSerialPort, dev.InstrumentConnectionNumber);
+                        _Btc4149InstrumentList.Add(thisInstrumentControl4149);
 
                         // add it to the numbered map
-                        _instrumentNumberToControlInterfaceMap.Add(dev.InstrumentConnectionNumber, thisInstrumentControl1418);
+                        _instrumentNumberToControlInterfaceMap.Add(dev.InstrumentConnectionNumber, thisInstrumentControl4149);
 
                     }
                     else
@@ -180,7 +180,7 @@ namespace BTC4149CommandLineUtility
                 foreach (IBTC4149DotNetInterface thisInstInterface in _Btc4149InstrumentList)
                 {
                     PtdInstrumentInfo instInfo = thisInstInterface.getInstrumentInfo();
-                    displayBtc1418InstrumentInfoOnConsole(instInfo);
+                    displayBtc4149InstrumentInfoOnConsole(instInfo);
                 }
 
                 PrintHelpUsageLine();
@@ -240,7 +240,7 @@ namespace BTC4149CommandLineUtility
             Console.WriteLine("BT Fw Ver:         " + BtModuleVersion );
         }
 
-        private void displayBtc1418InstrumentInfoOnConsole(PtdInstrumentInfo instInfo)
+        private void displayBtc4149InstrumentInfoOnConsole(PtdInstrumentInfo instInfo)
         {
             instInfo.DisplayInfoOnConsole();
             displayBtModuleFwVerOnConsole(instInfo);
@@ -307,7 +307,7 @@ namespace BTC4149CommandLineUtility
                 foreach (IBTC4149DotNetInterface thisInstInterface in _Btc4149InstrumentList)
                 {
                     PtdInstrumentInfo instInfo = thisInstInterface.getInstrumentInfo();
-                    displayBtc1418InstrumentInfoOnConsole(instInfo);
+                    displayBtc4149InstrumentInfoOnConsole(instInfo);
                 }
             }
 
