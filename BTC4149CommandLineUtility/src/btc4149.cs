@@ -1109,7 +1109,7 @@ namespace BTC4149CommandLineUtility
             }
         } // end processNewBluetoothName()
 
-        private void processNewHfpScoRole(string desiredHpfScoRole)
+        private void processNewHfpScoRole(string desiredHfpScoRole)
         {
             BTC4149Control thisInst = null;
             // Check to see if an instrument has been specified on the commond line
@@ -1139,20 +1139,20 @@ namespace BTC4149CommandLineUtility
 
             if (thisInst != null)
             {
-                string upperCaseHpfScoRole = desiredHpfScoRole.ToUpper();
-                HfpScoRoleEnum newHpfScoRole = HfpScoRoleEnum.HFP_SCO_ROLE_INVALID;
-                if (string.Compare("MASTER", upperCaseHpfScoRole) == 0)
+                string upperCaseHfpScoRole = desiredHfpScoRole.ToUpper();
+                HfpScoRoleEnum newHfpScoRole = HfpScoRoleEnum.HFP_SCO_ROLE_INVALID;
+                if (string.Compare("MASTER", upperCaseHfpScoRole) == 0)
                 {
-                    newHpfScoRole = HfpScoRoleEnum.HFP_SCO_ROLE_MASTER;
+                    newHfpScoRole = HfpScoRoleEnum.HFP_SCO_ROLE_MASTER;
                 }
-                else if(string.Compare("SLAVE", upperCaseHpfScoRole) == 0)
+                else if(string.Compare("SLAVE", upperCaseHfpScoRole) == 0)
                 {
-                    newHpfScoRole = HfpScoRoleEnum.HFP_SCO_ROLE_SLAVE;
+                    newHfpScoRole = HfpScoRoleEnum.HFP_SCO_ROLE_SLAVE;
                 }
 
-                if (HfpScoRoleEnum.HFP_SCO_ROLE_INVALID != newHpfScoRole )
+                if (HfpScoRoleEnum.HFP_SCO_ROLE_INVALID != newHfpScoRole )
                 {
-                    thisInst.SetDesiredHfpScoRole(newHpfScoRole);
+                    thisInst.SetDesiredHfpScoRole(newHfpScoRole);
                 }
                 else
                 {
