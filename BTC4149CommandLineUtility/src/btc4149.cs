@@ -1094,7 +1094,7 @@ namespace BTC4149CommandLineUtility
 
             if (thisInst != null)
             {
-                if (newFriendlyName.Length <= 32)
+                if (newFriendlyName.Length <= Btc4149Limits.BT_FRIENDLY_NAME_LENGTH)
                 {
                     thisInst.SetBluetoothName(newFriendlyName);
                 }
@@ -1197,7 +1197,7 @@ namespace BTC4149CommandLineUtility
 
             if (thisInst != null)
             {
-                if (newPairPin.Length == 4)
+                if (newPairPin.Length == Btc4149Limits.BT_PIN_LENGTH)
                 {
                     thisInst.SetBluetoothPairPin(newPairPin);
                 }
@@ -1242,7 +1242,7 @@ namespace BTC4149CommandLineUtility
 
             if (thisInst != null)
             {
-                if (newClassOfDeviceString.Length == 6)
+                if (newClassOfDeviceString.Length == Btc4149Limits.BT_COD_LENGTH)
                 {
                     thisInst.SetBluetoothCOD(newClassOfDeviceString);
                 }
