@@ -69,7 +69,7 @@ namespace BTC4149CommandLineUtility
 
             try
             {
-            var thisObject = new btc4149(args);
+            new btc4149(args);
             }
             catch (Exception )
             {      
@@ -837,9 +837,7 @@ namespace BTC4149CommandLineUtility
                 string strippedMacAddress = null;
                 if (thisInst != null)
                 {
-                    List<BtConnectionInfo> connections = new List<BtConnectionInfo>();
-                    connections = thisInst.GetOpenBtConnections();
-                    strippedMacAddress = null;
+                    List<BtConnectionInfo> connections = thisInst.GetOpenBtConnections();
                     if (connections.Count > 0)
                     {
                         strippedMacAddress = connections[0].RemoteDeviceBtAddress;
@@ -1386,9 +1384,7 @@ namespace BTC4149CommandLineUtility
         private void _scanForBtDevicesAndDisplayToConsole(BTC4149Control instrumentControl, int timeout)
         {
             Console.WriteLine("Searching for Bluetooth devices.\n");
-            List<BtDeviceInfo> devices = new List<BtDeviceInfo>();
-
-            devices = instrumentControl.ScanForBluetoothDevices(timeout);
+            List<BtDeviceInfo> devices = instrumentControl.ScanForBluetoothDevices(timeout);
             _printDetectedDeviceListToConsole(devices);
 
             Console.WriteLine("\nBluetooth device search finished.");
@@ -1396,8 +1392,7 @@ namespace BTC4149CommandLineUtility
 
         private void _getOpenBtConnectionsAndDisplayToConsole( BTC4149Control instrumentControl )
         {
-            List<BtConnectionInfo> connections = new List<BtConnectionInfo>();
-            connections = instrumentControl.GetOpenBtConnections();
+            List<BtConnectionInfo> connections = instrumentControl.GetOpenBtConnections();
             _printOpenConnectionsListToConsole(connections);
         } // End _getOpenBtConnectionsAndDisplayToConsole()
 
@@ -1864,7 +1859,7 @@ namespace BTC4149CommandLineUtility
                     // Set it on all instruments
                     foreach (BTC4149Control thisInst in _Btc4149InstrumentList)
                     {
-                        thisInst.SetRearPanelDataSource((RearPanelDataSourceEnum)newSource);
+                        thisInst.SetRearPanelDataSource(newSource);
                     }
                 }
                 else
@@ -1875,7 +1870,7 @@ namespace BTC4149CommandLineUtility
                     int instrumentNumberKey = _userSpecifiedInstrumentNumberList[0];
                     if (thisInstType == InstrumentType.BTC_4149)
                     {
-                        ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberKey]).SetRearPanelDataSource((RearPanelDataSourceEnum)newSource);
+                        ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberKey]).SetRearPanelDataSource(newSource);
                     }
 
                 }
@@ -1921,12 +1916,11 @@ namespace BTC4149CommandLineUtility
 
             if (thisInst != null)
             {
-                BluetoothTerminalModeEnum mode = terminalMode;
-                if ( BluetoothTerminalModeEnum.OFF != mode )
+                if ( BluetoothTerminalModeEnum.OFF != terminalMode )
                 {
-                    thisInst.SetBluetoothTerminalMode(mode);
+                    thisInst.SetBluetoothTerminalMode(terminalMode);
 
-                   if (BluetoothTerminalModeEnum.ASCII == mode)
+                   if (BluetoothTerminalModeEnum.ASCII == terminalMode)
                     {
                         Console.WriteLine("Connecting to Bluetooth module terminal.");
                         Console.WriteLine("Press Control-C to exit terminal mode.");
@@ -1991,7 +1985,7 @@ namespace BTC4149CommandLineUtility
                         Console.WriteLine("Disconnecting from Bluetooth terminal.");
                         thisInst.SetBluetoothTerminalMode(BluetoothTerminalModeEnum.OFF);
                     }
-                    else if( BluetoothTerminalModeEnum.UPDATE == mode)
+                    else if( BluetoothTerminalModeEnum.UPDATE == terminalMode)
                     {
                         SerialPort instSerialPort = thisInst.GetInstrumentSerialPort();
                         Console.WriteLine("Entering Bluetooth module firmware update mode.");
@@ -2000,7 +1994,7 @@ namespace BTC4149CommandLineUtility
                         Console.WriteLine("Use the Bluetooth firmware update utility to download new firmware.");
                         Console.WriteLine("Reboot instrument after Bluetooth module update is complete.");
                     } // End if BluetoothTerminalModeEnum.ASCII
-                } // end if( BluetoothTerminalModeEnum.OFF != mode )
+                } // end if( BluetoothTerminalModeEnum.OFF != terminalMode )
                 else
                 {
                     thisInst.SetBluetoothTerminalMode(BluetoothTerminalModeEnum.OFF);
@@ -2219,7 +2213,6 @@ namespace BTC4149CommandLineUtility
                 catch (Exception)
                 {
                     StringBuilder echoToConsole = new StringBuilder();
-                    echoToConsole.Clear();
                     echoToConsole.Append("ERROR: unable to create file:");
                     echoToConsole.Append(filename);
                     Console.WriteLine(echoToConsole.ToString());
@@ -2229,7 +2222,6 @@ namespace BTC4149CommandLineUtility
                 // echo to console
                 {
                     StringBuilder echoToConsole = new StringBuilder();
-                    echoToConsole.Clear();
                     echoToConsole.Append("Saving current settings to: ");
                     echoToConsole.Append(filename);
                     Console.WriteLine(echoToConsole.ToString());
@@ -2267,7 +2259,6 @@ namespace BTC4149CommandLineUtility
                     catch (Exception)
                     {
                         StringBuilder echoToConsole = new StringBuilder();
-                        echoToConsole.Clear();
                         echoToConsole.Append("ERROR: unable to create file:");
                         echoToConsole.Append(filenameWithSerialNumber.ToString());
                         Console.WriteLine(echoToConsole.ToString());
@@ -2277,7 +2268,6 @@ namespace BTC4149CommandLineUtility
                     // echo to console
                     {
                         StringBuilder echoToConsole = new StringBuilder();
-                        echoToConsole.Clear();
                         echoToConsole.Append("Saving current settings to: ");
                         echoToConsole.Append(filenameWithSerialNumber.ToString());
                         Console.WriteLine(echoToConsole.ToString());
