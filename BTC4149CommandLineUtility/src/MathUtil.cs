@@ -7,7 +7,7 @@ namespace BTC4149CommandLineUtility
         /// <summary>
         /// Returns true when 2 floats differ by at least float.Epsilon
         /// </summary>
-        public static bool equalWithinEpsilon(float a, float b)
+        public static bool differByAtLeastEpsilon(float a, float b)
         {
             bool isNotEqual = false;
 

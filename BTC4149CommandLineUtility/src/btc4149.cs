@@ -356,12 +356,12 @@ namespace BTC4149CommandLineUtility
                     {
                         // check Instrument type and call the instruments' Command
                         PtdInstrumentInfo instInfo = thisInstInterface.getInstrumentInfo();
-                        int instrumentNumberHash = instInfo.InstrumentConnectionNumber;
+                        int instrumentNumberKey = instInfo.InstrumentConnectionNumber;
 
                         InstrumentType instrumentType = instInfo.ModelTypeEnum;
                         if (instrumentType == InstrumentType.BTC_4149)
                         {
-                            ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberHash]).RestoreFactoryDefaults();
+                            ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberKey]).RestoreFactoryDefaults();
                         }
                     } // end foreach ...
                 } // End if/else
@@ -388,12 +388,12 @@ namespace BTC4149CommandLineUtility
                     {
                         // check Instrument type and call the instruments' Command
                         PtdInstrumentInfo instInfo = thisInstInterface.getInstrumentInfo();
-                        int instrumentNumberHash = instInfo.InstrumentConnectionNumber;
+                        int instrumentNumberKey = instInfo.InstrumentConnectionNumber;
 
                         InstrumentType instrumentType = instInfo.ModelTypeEnum;
                         if (instrumentType == InstrumentType.BTC_4149)
                         {
-                            ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberHash]).SaveCurrentSettingsAsPowerOnDefaults();
+                            ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberKey]).SaveCurrentSettingsAsPowerOnDefaults();
                         }
                     } // end foreach ...
                 } // End if/else
@@ -680,7 +680,7 @@ namespace BTC4149CommandLineUtility
             if (options.RearPanelFs != null)
             {
                 SampleRateEnum newSampleRate = SampleRateEnum.Invalid;
-                if (convertFsStringIntoFsEnum(options.RearPanelFs.GetValueOrDefault(), out newSampleRate))
+                if (convertFsIntoFsEnum(options.RearPanelFs.GetValueOrDefault(), out newSampleRate))
                 {
                     processNewRearPanelFs(newSampleRate);
                 }
@@ -1641,11 +1641,11 @@ namespace BTC4149CommandLineUtility
                 {
                     // check Instrument type and call the instruments' Command
                     PtdInstrumentInfo instInfo = thisInstInterface.getInstrumentInfo();
-                    int instrumentNumberHash = instInfo.InstrumentConnectionNumber;
+                    int instrumentNumberKey = instInfo.InstrumentConnectionNumber;
                     InstrumentType instrumentType = instInfo.ModelTypeEnum;
                     if (instrumentType == InstrumentType.BTC_4149)
                     {
-                        ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberHash]).CloseAllOpenBtConnections();
+                        ((BTC4149Control)_instrumentNumberToControlInterfaceMap[instrumentNumberKey]).CloseAllOpenBtConnections();
                     }
                 } // end foreach ...
             } // End if/else
@@ -2398,7 +2398,7 @@ namespace BTC4149CommandLineUtility
                 versionInfo.AppendLine("Version " + CLIVersionString);
                 Console.WriteLine(versionInfo.ToString());
             } // End if
-        } // End PrintVersionInfo()
+        } // End PrintCLIVersionInfo()
 
         private void PrintHelpUsageLine()
         {
@@ -2770,7 +2770,7 @@ namespace BTC4149CommandLineUtility
             } // End foreach
         } // End writeArrayToTxtFile()
 
-        private bool convertFsStringIntoFsEnum( int fsFreqInt, out BTC4149DotNetInterface.SampleRateEnum FsEnum)
+        private bool convertFsIntoFsEnum( int fsFreqInt, out BTC4149DotNetInterface.SampleRateEnum FsEnum)
         {
             bool validInput = false;
             FsEnum = BTC4149DotNetInterface.SampleRateEnum.Invalid;
